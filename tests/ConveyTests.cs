@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Convey.Tests
+{
+    // Each test starts the built bot, and the grid stand-in where it logs in, as processes as a user
+    // starts them: the bot in a folder of its own holding the Convey.config that the test writes.
+    public class ConveyTests : IDisposable
+    {
+        private const string Master = "6b0c1fe2-4d4b-4e6e-9f3a-2f1c5d7a9e10";
+        private const string Other = "0e4f2d1c-3b5a-4c6d-8e7f-9a0b1c2d3e4f";
+
+        private readonly string _folder = Directory.CreateTempSubdirectory("convey").FullName;
+        private readonly List<Process> _processes = new List<Process>();
+        private readonly StringBuilder _grid = new StringBuilder();
+        private readonly StringBuilder _bot = new StringBuilder();
+        private Process _gridProcess;
+        private Process _botProcess;
+
+        public void Dispose()
+        {
+            _processes.ForEach(process => process.Kill());
+            Directory.Delete(_folder, true);
+        }
+
+        private Process Start(string program, string arguments, StringBuilder output)
+        {
+            Process process = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, program) + arguments)
+            {
+                WorkingDirectory = _folder,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            });
+            _processes.Add(process);
+            Task.Run(() =>
+            {
+                int c;
+                while ((c = process.StandardOutput.Read()) >= 0) lock (output) output.Append((char) c);
+            });
+            return process;
+        }
+
+        private static string Read(StringBuilder output)
+        {
+            lock (output) return output.ToString();
+        }
+
+        private static void WaitFor(StringBuilder output, string text)
+        {
+            for (int i = 0; i < 300 && !Read(output).Contains(text); i++) Thread.Sleep(100);
+            Assert.True(Read(output).Contains(text), Read(output));
+        }
+
+        private static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private void Connect(string password)
+        {
+            int port = FreePort();
+            _gridProcess = Start("Grid.dll", " " + port + " Convey Bot right", _grid);
+            WaitFor(_grid, "Listening");
+            File.WriteAllText(Path.Combine(_folder, "Convey.config"), "firstname:Convey\nlastname:Bot\npassword:" + password +
+                "\ngrid:http://127.0.0.1:" + port + "/\nmaster:" + Master + "\nsecret:letmein\n");
+            _botProcess = Start("Convey.dll", "", _bot);
+        }
+
+        private void Connected()
+        {
+            Connect("right");
+            WaitFor(_bot, "Fully connected and accepting commands.");
+        }
+
+        private void Type(string line)
+        {
+            _gridProcess.StandardInput.WriteLine(line);
+        }
+
+        private void Quits()
+        {
+            WaitFor(_bot, "Disconnected, shutting down...");
+            WaitFor(_bot, "All operations completed. Quitting.");
+            Assert.True(_botProcess.WaitForExit(10000));
+        }
+
+        [Theory]
+        [InlineData(null, "Could not read configuration file.")]
+        [InlineData("firstname:Convey\nnickname:Con\n", "Garbled line: nickname:Con,")]
+        public void ConfigurationErrorsEndTheProgram(string config, string error)
+        {
+            if (config != null) File.WriteAllText(Path.Combine(_folder, "Convey.config"), config);
+            Process bot = Start("Convey.dll", "", _bot);
+            WaitFor(_bot, error);
+            Assert.True(bot.WaitForExit(10000));
+            Assert.Equal(1, bot.ExitCode);
+        }
+
+        [Fact]
+        public void LogsInAndStabilizes()
+        {
+            Connected();
+            WaitFor(_grid, "login Convey Bot");
+        }
+
+        [Fact]
+        public void RefusedLoginShutsDown()
+        {
+            Connect("wrong");
+            WaitFor(_grid, "login Convey Bot");
+            WaitFor(_bot, "Failed Login...");
+            Quits();
+            Assert.DoesNotContain("Fully connected", Read(_bot));
+        }
+    }
+}
