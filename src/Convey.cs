@@ -83,6 +83,9 @@ namespace Convey
                             break;
 
                         case "master":
+                            UUID masterUUID = UUID.Zero;
+                            if (!UUID.TryParse((line.Split(new[] {':'}, 2))[1], out masterUUID)) break;
+                            if (!_masters.Contains(masterUUID)) _masters.Add(masterUUID);
                             break;
 
                         case "secret":

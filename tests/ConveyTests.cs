@@ -124,5 +124,16 @@ namespace Convey.Tests
             Quits();
             Assert.DoesNotContain("Fully connected", Read(_bot));
         }
+
+        [Fact]
+        public void AcceptsFriendshipFromMastersOnly()
+        {
+            Connected();
+            Type("friend " + Other + " Ann Other");
+            Type("friend " + Master + " Ann Master");
+            WaitFor(_grid, "friend " + Master + " ");
+            WaitFor(_bot, "Accepting friendship with Ann Master.");
+            Assert.DoesNotContain(Other, Read(_grid));
+        }
     }
 }
