@@ -135,5 +135,70 @@ namespace Convey.Tests
             WaitFor(_bot, "Accepting friendship with Ann Master.");
             Assert.DoesNotContain(Other, Read(_grid));
         }
+
+        [Fact]
+        public void AcceptsTeleportLuresFromMastersOnly()
+        {
+            Connected();
+            Type("lure " + Other + " Ann Other come");
+            Type("lure " + Master + " Ann Master come");
+            WaitFor(_grid, "lure " + Master + " " + Master + " True");
+            Assert.DoesNotContain(Other, Read(_grid));
+        }
+
+        [Fact]
+        public void PrintsServerNotices()
+        {
+            Connected();
+            Type("notice The region restarts soon");
+            WaitFor(_bot, "[Server Message] : The region restarts soon");
+        }
+
+        [Fact]
+        public void RelaysAuthenticatedAvatarsMessagesToTheAddress()
+        {
+            string url = "http://127.0.0.1:" + FreePort() + "/";
+            List<string> requests = new List<string>();
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    lock (requests) requests.Add(context.Request.HttpMethod + " " + new StreamReader(context.Request.InputStream).ReadToEnd());
+                    context.Response.Close();
+                }
+            });
+            Connected();
+            string from = "im " + Other + " Ann Other ";
+            Type(from + "c " + url);
+            Type(from + "auth wrong");
+            Type(from + "c " + url);
+            Type(from + "auth letmein");
+            WaitFor(_bot, "Authenticated: Ann Other.");
+            Type(from + "before the address");
+            Type(from + "c " + url);
+            Type("group " + Other + " Ann Other to the group");
+            Type(from + "hello there");
+            WaitFor(_bot, "Relaying message: hello there");
+            for (int i = 0; i < 50 && requests.Count < 2; i++) Thread.Sleep(100);
+            Thread.Sleep(500);
+            listener.Stop();
+            Assert.Equal(new[] {"POST CONVEY->" + url, "PUT hello there"}, requests);
+        }
+
+        [Theory]
+        [InlineData("kick", "Disconnected...")]
+        [InlineData("appearance fail", "Failed to set appearance...")]
+        public void ShutsDownWhenTheGridDropsTheBot(string line, string cause)
+        {
+            Connected();
+            Type(line);
+            WaitFor(_bot, cause);
+            Quits();
+            if (line != "kick") WaitFor(_grid, "logout");
+        }
     }
 }
