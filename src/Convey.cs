@@ -306,7 +306,7 @@ namespace Convey
                         {
                             foreach (string line in File.ReadLines("Convey.config"))
                             {
-                                string[] lineArray = line.Split(new[] {':'}, 3);
+                                string[] lineArray = line.Split(new[] {':'}, 2);
                                 switch ((lineArray)[0])
                                 {
                                     case "firstname":

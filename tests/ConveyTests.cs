@@ -74,7 +74,7 @@ namespace Convey.Tests
             _gridProcess = Start("Grid.dll", " " + port + " Convey Bot right", _grid);
             WaitFor(_grid, "Listening");
             File.WriteAllText(Path.Combine(_folder, "Convey.config"), "firstname:Convey\nlastname:Bot\npassword:" + password +
-                "\ngrid:http://127.0.0.1:" + port + "/\nmaster:" + Master + "\nsecret:letmein\n");
+                "\ngrid:http://127.0.0.1:" + port + "/\nmaster:" + Master + "\nsecret:let:me:in\n");
             _botProcess = Start("Convey.dll", "", _bot);
         }
 
@@ -174,9 +174,9 @@ namespace Convey.Tests
             Connected();
             string from = "im " + Other + " Ann Other ";
             Type(from + "c " + url);
-            Type(from + "auth wrong");
+            Type(from + "auth let");
             Type(from + "c " + url);
-            Type(from + "auth letmein");
+            Type(from + "auth let:me:in");
             WaitFor(_bot, "Authenticated: Ann Other.");
             Type(from + "before the address");
             Type(from + "c " + url);
