@@ -346,7 +346,7 @@ namespace Convey
                         {
                             _url = msg[1];
                             Console.Write("\n[Convey] : Updated URL to: " + _url + ".");
-                            HTTPRequest(_url, "POST", "CONVEY->" + _url);
+                            HTTPRequest(_url, "POST", "CONVEY->" + _url)?.Close();
                             break;
                         }
 
@@ -362,7 +362,7 @@ namespace Convey
                         new Thread(() =>
                         {
                             Console.Write("\n[Convey] : Relaying message: " + message + " to: " + _url + ".");
-                            HTTPRequest(_url, "PUT", string.Join(" ", msg));
+                            HTTPRequest(_url, "PUT", string.Join(" ", msg))?.Close();
                         }).Start();
                     }
                     break;
@@ -391,6 +391,11 @@ namespace Convey
             catch (WebException ex)
             {
                 response = (HttpWebResponse) ex.Response;
+            }
+            catch (Exception ex) when (ex is UriFormatException || ex is NotSupportedException ||
+                                       ex is ArgumentException || ex is InvalidCastException)
+            {
+                response = null;
             }
             return response;
         }

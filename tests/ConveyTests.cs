@@ -179,6 +179,9 @@ namespace Convey.Tests
             Type(from + "auth let:me:in");
             WaitFor(_bot, "Authenticated: Ann Other.");
             Type(from + "before the address");
+            Type(from + "c notaurl");
+            Type(from + "lost");
+            WaitFor(_bot, "Relaying message: lost to: notaurl.");
             Type(from + "c " + url);
             Type("group " + Other + " Ann Other to the group");
             Type(from + "hello there");
